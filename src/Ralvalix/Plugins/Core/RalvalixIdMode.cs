@@ -6,7 +6,7 @@ namespace Ralvalix.Plugins.Core
         /// <summary>
         /// Explicit values keep each mode's number fixed if members move.
         /// </summary>
-        Download = 0,
+        None = 0,
         Sync = 1,
         Fix = 2
     }

@@ -326,23 +326,6 @@ public sealed class RalvalixDownload
     public string Format { get; set; } = "srt";
 }
 
-/// <summary>What an opaque id names.</summary>
-public enum RalvalixRowKind
-{
-    Subtitle,
-    Box,
-}
-
-/// <summary>The mode a scoped row id carries.</summary>
-public enum RalvalixIdMode
-{
-    None,
-
-    Sync,
-
-    Fix,
-}
-
 /// <summary>
 /// The pieces carried by a row id: mode, media key, subtitle language and the row's own audio track.
 /// </summary>

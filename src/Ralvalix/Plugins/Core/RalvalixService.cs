@@ -512,7 +512,7 @@ namespace Ralvalix.Plugins.Core
                     ledger.Set(c.Path, "pending:" + pending.JobId + ":" + lang);
                     log($"Ralvalix: {c.Name} is still being transcribed; the next run collects it.");
                 }
-                catch (RalvalixException ex) when (ex.Kind == RalvalixErrorKind.Unknown
+                catch (RalvalixException ex) when (ex.Kind == RalvalixErrorKind.NoKey
                     || ex.Kind == RalvalixErrorKind.InvalidKey || ex.Kind == RalvalixErrorKind.KeyOnHold
                     || ex.Kind == RalvalixErrorKind.OutOfCredit || ex.Kind == RalvalixErrorKind.RateLimited
                     || ex.Kind == RalvalixErrorKind.ProOnly || NoFfmpeg(ex))
