@@ -16,6 +16,7 @@ public sealed class ApiServer : IDisposable
 {
     static readonly string[] Formats = { "srt", "vtt", "ass", "sub" };
     static readonly string[] ProParams = { "sdh", "clean", "dual" };
+    static readonly string[] ProPaths = { "/translate", "/sync", "/fix", "/transcribe" };
 
     readonly HttpListener _listener = new HttpListener();
     readonly string _data;
@@ -91,7 +92,7 @@ public sealed class ApiServer : IDisposable
                 else
                     Subtitle(ctx, req.Url);
             }
-            else if (!pro && (path == "/translate" || path == "/sync" || path == "/fix" || path == "/transcribe"))
+            else if (!pro && ProPaths.Contains(path))
                 Reply(ctx, 403, Message("Requested feature is a paid feature"));
             else if (req.HttpMethod == "GET" && path == "/translate")
                 Translate(ctx, q);
@@ -117,8 +118,13 @@ public sealed class ApiServer : IDisposable
         ctx.Response.Close();
     }
 
+    static void ReplyText(HttpListenerContext ctx, string text) => Reply(ctx, 200, Encoding.UTF8.GetBytes(text), "text/plain; charset=utf-8");
+
     /// <summary>A subtitle file named «release.lang[.hi].format».</summary>
-    sealed record Sub(string Title, string File, string Release, string Lang, bool Hi, string Format);
+    sealed record Sub(string Title, string File, string Release, string Lang, bool Hi, string Format)
+    {
+        public string Id => Title + "/" + File;
+    }
 
     IEnumerable<Sub> Subs(string title)
     {
@@ -161,7 +167,7 @@ public sealed class ApiServer : IDisposable
                 reasons.Add("release");
             rows.Add(new
             {
-                id = s.Title + "/" + s.File,
+                id = s.Id,
                 url = site + "/c/" + s.Title + "/" + Uri.EscapeDataString(s.File) + "?key=" + Uri.EscapeDataString(key) + "&format=" + s.Format,
                 language = s.Lang,
                 display = Display(s.Lang),
@@ -170,7 +176,7 @@ public sealed class ApiServer : IDisposable
                 release = s.Release,
                 fileName = s.File,
                 isHearingImpaired = s.Hi,
-                downloadCount = _served.GetValueOrDefault(s.Title + "/" + s.File),
+                downloadCount = _served.GetValueOrDefault(s.Id),
                 match = new { score = 50 + (reasons.Contains("hash") ? 40 : 0) + (reasons.Contains("release") ? 10 : 0), reasons },
             });
         }
@@ -208,14 +214,14 @@ public sealed class ApiServer : IDisposable
             Reply(ctx, 404, Message("subtitle not found"));
             return;
         }
-        _served.AddOrUpdate(sub.Title + "/" + sub.File, 1, (_, n) => n + 1);
+        _served.AddOrUpdate(sub.Id, 1, (_, n) => n + 1);
         var q = System.Web.HttpUtility.ParseQueryString(link.Query);
         string text = Read(sub);
         if (sub.Format == "sub" && q["to"] == "srt")
             text = SubtitleText.MicroDvdToSrt(text);
         else if (sub.Format != "srt")
         {
-            Reply(ctx, 200, Encoding.UTF8.GetBytes(text), "text/plain; charset=utf-8");
+            ReplyText(ctx, text);
             return;
         }
         var cues = SubtitleText.Parse(text);
@@ -226,7 +232,7 @@ public sealed class ApiServer : IDisposable
         cues = SubtitleText.Apply(cues, q["plain"] == "1", int.TryParse(q["maxlines"], out var n) ? n : 0,
             double.TryParse(q["mindur"], NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0,
             q["sdh"] == "strip", q["clean"] == "1", dualCues);
-        Reply(ctx, 200, Encoding.UTF8.GetBytes(SubtitleText.Write(cues)), "text/plain; charset=utf-8");
+        ReplyText(ctx, SubtitleText.Write(cues));
     }
 
     string Read(Sub s) => File.ReadAllText(Path.Combine(_data, s.Title, s.File));
@@ -242,7 +248,7 @@ public sealed class ApiServer : IDisposable
         var cues = SubtitleText.Parse(Read(sub));
         foreach (var c in cues)
             c.Lines[0] = "[" + q["lang"] + "] " + c.Lines[0];
-        Reply(ctx, 200, Encoding.UTF8.GetBytes(SubtitleText.Write(cues)), "text/plain; charset=utf-8");
+        ReplyText(ctx, SubtitleText.Write(cues));
     }
 
     void Upload(HttpListenerContext ctx, string path, System.Collections.Specialized.NameValueCollection q)
@@ -258,7 +264,7 @@ public sealed class ApiServer : IDisposable
         {
             string srt = "1\n00:00:00,000 --> 00:00:05,000\nTranscribed " + audio.Length.ToString(CultureInfo.InvariantCulture)
                          + " bytes of " + (q["language"] ?? "unknown") + " audio into " + (q["translate"] ?? q["language"] ?? "its own language") + "\n";
-            Reply(ctx, 200, Encoding.UTF8.GetBytes(srt), "text/plain; charset=utf-8");
+            ReplyText(ctx, srt);
             return;
         }
         if (!Uri.TryCreate(q["url"], UriKind.Absolute, out var link) || !link.AbsolutePath.StartsWith("/c/", StringComparison.Ordinal))
