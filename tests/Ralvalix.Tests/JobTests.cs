@@ -102,13 +102,18 @@ public class JobTests
         var provider = new RalvalixSubtitleProvider(logs);
         var rows = await provider.Search(Harness.Movie(Harness.Video(Harness.Temp(), "a.mkv")), default);
 
-        var subtitle = await provider.GetSubtitles(rows.First(r => r.Name.EndsWith("BluRay")).Id, default);
+        string id = rows.First(r => r.Name.EndsWith("BluRay")).Id;
+        var subtitle = await provider.GetSubtitles(id, default);
         string text = await Harness.Text(subtitle);
         Assert.Equal(("eng", "srt", false), (subtitle.Language, subtitle.Format, subtitle.IsHearingImpaired));
         Assert.Contains("\nThe rain came down hard that night.\n", text);
         Assert.Contains("00:00:04,000 --> 00:00:05,000\nHello.", text);
         Assert.Contains("First line of three.\n\n", text);
         Assert.Contains("Warn: Ralvalix: Pro options (sdh, clean, dual) need a Pro key; downloaded without them.", logs.Lines);
+
+        // A link that names its format as webvtt gives a vtt file.
+        var webvtt = RalvalixIds.DecodeFull(id).With(x => x.Url = x.Url.Replace("format=srt", "format=webvtt"));
+        Assert.Equal("vtt", (await provider.GetSubtitles(RalvalixIds.Encode(webvtt), default)).Format);
     }
 
     static async Task<(RalvalixSubtitleProvider, List<MediaBrowser.Model.Providers.RemoteSubtitleInfo>, ConsoleLogManager)> ProRows(string key)

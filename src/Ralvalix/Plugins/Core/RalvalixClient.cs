@@ -500,9 +500,9 @@ namespace Ralvalix.Plugins.Core
                         // The format named in the link (?to= / ?format=) gives the file format; srt otherwise.
                         string format = (RalvalixLinks.Param(url, "to") ?? RalvalixLinks.Param(url, "format")
                                          ?? "srt").ToLowerInvariant();
-                        // A named format that is empty or longer than five characters falls back
-                        // to srt.
-                        if (format.Length == 0 || format.Length > 5)
+                        // A named format that is empty or longer than five characters, webvtt
+                        // aside, falls back to srt.
+                        if (format.Length == 0 || (format.Length > 5 && format != "webvtt"))
                         {
                             format = "srt";
                         }
