@@ -56,9 +56,11 @@ namespace Ralvalix.Plugins.Core
                 Directory.CreateDirectory(dir);
             string tmp = _file + ".tmp";
             File.WriteAllLines(tmp, _states.Select(p => p.Value + "\t" + p.Key), Encoding.UTF8);
+            // Replaced in one step, so the old ledger stays whole until the new one is in place.
             if (File.Exists(_file))
-                File.Delete(_file);
-            File.Move(tmp, _file);
+                File.Replace(tmp, _file, null);
+            else
+                File.Move(tmp, _file);
         }
     }
 
