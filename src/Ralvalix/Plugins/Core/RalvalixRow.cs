@@ -36,17 +36,20 @@ namespace Ralvalix.Plugins.Core
         public static IReadOnlyList<RalvalixRow> ParseList(string json)
         {
             var list = new List<RalvalixRow>();
-            JsonElement root;
+            JsonDocument parsed;
             try
             {
                 // Only malformed JSON is caught, so a null input still throws instead of giving an
                 // empty list.
-                root = JsonDocument.Parse(json).RootElement;
+                parsed = JsonDocument.Parse(json);
             }
             catch (JsonException)
             {
                 return list;
             }
+            // Disposed when the method returns; the rows keep copies of what they read.
+            using var doc = parsed;
+            JsonElement root = doc.RootElement;
             // A "subtitles" property that is not an array also ends in an empty list, through the
             // check below.
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("subtitles", out var boxed))
