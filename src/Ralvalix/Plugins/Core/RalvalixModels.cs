@@ -304,7 +304,7 @@ public sealed class RalvalixResult
                 // For example a Score of 87 gives 8.7; anything above 100 is capped at 10.
                 return Math.Round(Math.Min(10d, Score.Value / 10d), 1);
             }
-            // Box rows always rate 0, never null.
+            // Dual, synced, fix and AI rows always rate 0, never null.
             return 0d;
         }
     }
@@ -373,7 +373,7 @@ public static class RalvalixIds
     /// The encoding is Base64URL: "=" padding is dropped, "+" becomes "-" and "/" becomes "_", so
     /// the id stays URL-safe and keeps "." free as the separator.
     /// </summary>
-    private static string B64(string s) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static string Unb64(string b)
     {
@@ -384,7 +384,7 @@ public static class RalvalixIds
         {
             // An invalid UTF-8 sequence does not throw here; it decodes with replacement
             // characters.
-            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(s));
+            return Encoding.UTF8.GetString(Convert.FromBase64String(s));
         }
         catch (FormatException)
         {
@@ -402,11 +402,11 @@ public static class RalvalixIds
 
     /// <summary>The scoped («w3.») form: mode.mediaKey.lang.hi.audioIndex.audioLang.url, «-» for an empty or invalid field.</summary>
     public static string Encode(RalvalixRowId r)
-        => Prefix3 + ModeCode(r.Mode) + "." + Bi(r.MediaKey, @"^[0-9a-f]{16}$") + "." + Bi(r.Language, @"^[a-z]{2,3}$") + "." + (r.HearingImpaired ? "1" : "0") + "."
-           + Math.Max(0, Math.Min(99, r.AudioIndex)).ToString(CultureInfo.InvariantCulture) + "." + Bi(r.AudioLanguage, @"^[a-z]{2}$") + "." + B64(r.Url);
+        => Prefix3 + ModeCode(r.Mode) + "." + OrDash(r.MediaKey, @"^[0-9a-f]{16}$") + "." + OrDash(r.Language, @"^[a-z]{2,3}$") + "." + (r.HearingImpaired ? "1" : "0") + "."
+           + Math.Max(0, Math.Min(99, r.AudioIndex)).ToString(CultureInfo.InvariantCulture) + "." + OrDash(r.AudioLanguage, @"^[a-z]{2}$") + "." + B64(r.Url);
 
     // «-» fills a field that is empty or doesn't have the shape Decode accepts.
-    private static string Bi(string v, string pattern) => v != null && Regex.IsMatch(v, pattern) ? v : "-";
+    private static string OrDash(string v, string pattern) => v != null && Regex.IsMatch(v, pattern) ? v : "-";
 
     public static string Decode(string id) => DecodeFull(id)?.Url;
 
@@ -445,7 +445,7 @@ public static class RalvalixIds
         }
 
         var p3 = id.Substring(Prefix3.Length).Split('.');
-        // Each field is checked with the same pattern Encode's Bi uses, so any encoded id decodes
+        // Each field is checked with the same pattern Encode's OrDash uses, so any encoded id decodes
         // again.
         if (p3.Length != 7 || (p3[0] != "d" && p3[0] != "s" && p3[0] != "f")
             || !Regex.IsMatch(p3[1], @"^(-|[0-9a-f]{16})$") || !Regex.IsMatch(p3[2], @"^(-|[a-z]{2,3})$")
