@@ -88,13 +88,13 @@ namespace Ralvalix.Plugins.Core
             string id = string.IsNullOrEmpty(req.ImdbId) ? req.TmdbId : req.ImdbId;
             // The anime id pair is used only when neither an IMDb nor a TMDb id is present. It
             // replaces the ("id", …) entry, so its own key name goes into the query.
-            KeyValuePair<string, string>? ids = string.IsNullOrEmpty(id)
-                ? (KeyValuePair<string, string>?)req.AnimeId
+            KeyValuePair<string, string>? animeId = string.IsNullOrEmpty(id)
+                ? req.AnimeId
                 : null;
 
             var query = new List<KeyValuePair<string, string>>
             {
-                ids ?? new KeyValuePair<string, string>("id", id),
+                animeId ?? new KeyValuePair<string, string>("id", id),
                 new KeyValuePair<string, string>("key", key),
                 new KeyValuePair<string, string>("source", "all"),
             };
@@ -102,7 +102,7 @@ namespace Ralvalix.Plugins.Core
             {
                 // With an anime id, only the episode is sent and the season is left out. Otherwise
                 // both are sent.
-                if (ids == null)
+                if (animeId == null)
                 {
                     // An episode request must carry Season and Episode values; when they are
                     // absent, .Value throws InvalidOperationException.
@@ -595,14 +595,14 @@ namespace Ralvalix.Plugins.Core
                     {
                         throw ProRefusal(res.StatusCode, body, key, "Ralvalix Synced");
                     }
-                    string results = null;
+                    string synced = null;
                     try
                     {
                         JsonElement r = JsonDocument.Parse(body).RootElement;
                         if (r.ValueKind == JsonValueKind.Object
                             && r.TryGetProperty("url", out JsonElement u) && u.ValueKind == JsonValueKind.String)
                         {
-                            results = u.GetString();
+                            synced = u.GetString();
                         }
                     }
                     catch (JsonException)
@@ -611,11 +611,11 @@ namespace Ralvalix.Plugins.Core
                     }
                     // A returned link must pass IsDownloadLink like any other, so a URL on another
                     // host is refused here.
-                    if (results == null || !IsDownloadLink(results))
+                    if (synced == null || !IsDownloadLink(synced))
                     {
                         throw new RalvalixException(RalvalixErrorKind.Other, "Ralvalix Synced gave no download link.");
                     }
-                    return results;
+                    return synced;
                 }
             }
         }
