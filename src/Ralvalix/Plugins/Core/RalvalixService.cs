@@ -70,8 +70,8 @@ namespace Ralvalix.Plugins.Core
                 string fmtIn = (r.Format ?? "srt").ToLowerInvariant();
                 if (!TextFormats.Contains(fmtIn))
                     continue;
-                string lang3 = (r.Language ?? "").Trim();
-                if (lang3.Length == 0)
+                string rowLanguage = (r.Language ?? "").Trim();
+                if (rowLanguage.Length == 0)
                     continue;
 
                 // Text formats outside this set, which here leaves only "sub", are downloaded with
@@ -81,7 +81,7 @@ namespace Ralvalix.Plugins.Core
                 var dlParams = natural ? (IEnumerable<KeyValuePair<string, string>>)dl
                              : dl.Concat(new[] { new KeyValuePair<string, string>("to", "srt") });
                 bool sdh = r.HearingImpaired && !opts.StripSdh;
-                string threeOut = RalvalixLanguages.ToThree(lang3);
+                string threeOut = RalvalixLanguages.ToThree(rowLanguage);
                 var id = new RalvalixRowId
                 {
                     Url = RalvalixLinks.With(r.Url, dlParams),
@@ -92,15 +92,15 @@ namespace Ralvalix.Plugins.Core
                 {
                     Id = RalvalixIds.Encode(id),
                     Ref = id,
-                    Name = r.Release ?? r.FileName ?? r.Display ?? lang3,
+                    Name = r.Release ?? r.FileName ?? r.Display ?? rowLanguage,
                     Format = !natural ? "srt" : fmtIn == "webvtt" ? "vtt" : fmtIn,
-                    TwoLetter = lang3.Length == 2 ? lang3.ToLowerInvariant() : "",
+                    TwoLetter = rowLanguage.Length == 2 ? rowLanguage.ToLowerInvariant() : "",
                     ThreeLetter = threeOut,
-                    Language = r.Display ?? lang3,
+                    Language = r.Display ?? rowLanguage,
                     HearingImpaired = sdh,
                     DownloadCount = r.DownloadCount,
                     Score = r.Score,
-                    HashMatch = r.Reasons.Any(x => x.StartsWith("hash", System.StringComparison.OrdinalIgnoreCase)),
+                    HashMatch = r.Reasons.Any(x => x.StartsWith("hash", StringComparison.OrdinalIgnoreCase)),
                     Source = r.Source ?? "",
                 });
             }
@@ -254,8 +254,8 @@ namespace Ralvalix.Plugins.Core
         }
 
         private static readonly string[] TextFormats = { "srt", "vtt", "webvtt", "ass", "ssa", "sub" };
-        private static readonly System.Collections.Generic.Dictionary<string, string[]> AiTargets =
-            new System.Collections.Generic.Dictionary<string, string[]>
+        private static readonly Dictionary<string, string[]> AiTargets =
+            new Dictionary<string, string[]>
             {
                 { "pb", new[] { "pt-br" } },
                 { "zt", new[] { "zh-tw" } },
@@ -265,10 +265,9 @@ namespace Ralvalix.Plugins.Core
         /// <summary>Turn a picked row id into subtitle bytes.</summary>
         public async Task<RalvalixDownload> DownloadAsync(string id, CancellationToken ct)
         {
-            var decoded = RalvalixIds.DecodeFull(id);
-            if (decoded == null)
+            var d = RalvalixIds.DecodeFull(id);
+            if (d == null)
                 throw new RalvalixException(RalvalixErrorKind.BadLink, "Not a Ralvalix subtitle link.", null);
-            var d = decoded;
             var dl = await FetchAsync(d, ct).ConfigureAwait(false);
             // The id's language wins; the link's language or lang parameter is read only when the
             // id has none.
@@ -449,11 +448,11 @@ namespace Ralvalix.Plugins.Core
                 string lang = PickLanguage(c.Languages, c.AudioLanguage);
                 if (state != null)
                 {
-                    var answer = state.Split(':');
+                    var fields = state.Split(':');
                     // The stored language overrides a fresh pick, so the sidecar name matches what
                     // the job was asked for.
-                    if (answer.Length == 3)
-                        lang = answer[2];
+                    if (fields.Length == 3)
+                        lang = fields[2];
                 }
                 // Checked before anything is sent, so a sidecar that cannot be written costs nothing.
                 string target = SidecarPath(c.Path, lang);
@@ -498,12 +497,12 @@ namespace Ralvalix.Plugins.Core
                         dl = await _client.TranscribeAsync(audio, c.AudioLanguage, source ? null : lang,
                             ct, remember, TranscribeWait).ConfigureAwait(false);
                     }
-                    string written2 = WriteSidecar(target, dl.Content);
+                    string sidecar = WriteSidecar(target, dl.Content);
                     ledger.Set(c.Path, "done");
-                    log("Ralvalix: wrote " + written2);
+                    log("Ralvalix: wrote " + sidecar);
                     // The callback runs after "done" is saved; if it throws, the file stays done
                     // and is not transcribed again.
-                    await written(c, written2, ct).ConfigureAwait(false);
+                    await written(c, sidecar, ct).ConfigureAwait(false);
                 }
                 catch (RalvalixJobPendingException pending)
                 {
