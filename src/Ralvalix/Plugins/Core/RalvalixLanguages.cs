@@ -33,9 +33,9 @@ public static class RalvalixLanguages
     {
         // The three-letter exceptions are checked before the two-letter code, so "pob" gives "pb"
         // even when "pt" is also set.
-        if (!string.IsNullOrEmpty(three) && ThreeToApi.TryGetValue(three, out var caseInsensitive))
+        if (!string.IsNullOrEmpty(three) && ThreeToApi.TryGetValue(three, out var api))
         {
-            return caseInsensitive;
+            return api;
         }
 
         // Only the length is checked here, so any two-character value is passed through
@@ -69,8 +69,8 @@ public static class RalvalixLanguages
 
             // The first neutral culture whose three-letter name matches wins; if none matches, the
             // result is null.
-            var spec = CultureInfo.GetCultures(CultureTypes.NeutralCultures);
-            foreach (var ci in spec)
+            var cultures = CultureInfo.GetCultures(CultureTypes.NeutralCultures);
+            foreach (var ci in cultures)
             {
                 if (string.Equals(ci.ThreeLetterISOLanguageName, t, System.StringComparison.OrdinalIgnoreCase)
                     && ci.TwoLetterISOLanguageName.Length == 2)
